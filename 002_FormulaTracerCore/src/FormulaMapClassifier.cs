@@ -47,7 +47,7 @@ namespace FormulaTracer.Core
                     category = cell.HasDataValidation ? FormulaMapCategory.DataValidation
                         : cell.ContentKind == FormulaMapContentKind.Text ? FormulaMapCategory.Text
                         : cell.ContentKind == FormulaMapContentKind.Number ? FormulaMapCategory.Number
-                        : FormulaMapCategory.Other;
+                        : FormulaMapCategory.Empty;
                 }
                 else
                 {
@@ -59,9 +59,9 @@ namespace FormulaTracer.Core
                     // points to another workbook or sheet is still reported as filled.
                     if (matchingLeft || matchingAbove)
                     {
-                        category = matchingLeft && matchingAbove ? FormulaMapCategory.Filled
-                            : matchingLeft ? FormulaMapCategory.FilledLeft
-                            : FormulaMapCategory.FilledUp;
+                        category = matchingLeft && matchingAbove ? FormulaMapCategory.CopiedAcrossAndDown
+                            : matchingLeft ? FormulaMapCategory.CopiedAcross
+                            : FormulaMapCategory.CopiedDown;
                     }
                     else if (ContainsOutsideText(cell.FormulaA1, '[') && ContainsOutsideText(cell.FormulaA1, ']'))
                     {

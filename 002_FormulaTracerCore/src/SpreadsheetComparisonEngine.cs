@@ -181,7 +181,7 @@ namespace FormulaTracer.Core
             SpreadsheetCompareMode mode,
             double tolerance)
         {
-            if (mode == SpreadsheetCompareMode.FormulasAndLabels)
+            if (mode == SpreadsheetCompareMode.Formulas)
             {
                 if (first.IsFormula != second.IsFormula) return false;
                 if (!first.IsFormula) return ValuesEqual(first.Value, second.Value, 0);
@@ -192,7 +192,7 @@ namespace FormulaTracer.Core
 
         private static string PatternKey(SpreadsheetCell cell, SpreadsheetCompareMode mode)
         {
-            if (mode == SpreadsheetCompareMode.FormulasAndLabels && cell.IsFormula)
+            if (mode == SpreadsheetCompareMode.Formulas && cell.IsFormula)
             {
                 return "F:" + cell.FormulaR1C1.ToUpperInvariant();
             }

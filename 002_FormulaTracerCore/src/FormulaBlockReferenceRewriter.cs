@@ -101,8 +101,8 @@ namespace FormulaTracer.Core
             string start = ShiftCell(match, "c1", "r1", rowOffset, columnOffset);
             string end = match.Groups["r2"].Success
                 ? ":" + ShiftCell(match, "c2", "r2", rowOffset, columnOffset) : string.Empty;
-            // The '#' spill marker is kept after the shifted address.
-            return start + end + match.Groups["spill"].Value;
+            // The qualifier is kept before, and the '#' spill marker after, the shifted address.
+            return (qualifier == null ? string.Empty : qualifier + "!") + start + end + match.Groups["spill"].Value;
         }
 
         private static bool IsSourceWorksheet(string qualifier, string sourceWorkbook,

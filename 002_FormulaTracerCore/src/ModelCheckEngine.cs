@@ -81,7 +81,7 @@ namespace FormulaTracer.Core
                     {
                         parsed = new FormulaParser().Parse(cell.FormulaA1);
                         hasReference = HasReference(parsed.Root);
-                        if ((checks & ModelCheckChecks.VolatileFunctions) != 0) volatileFunctions = FindVolatileFunctions(parsed.Root).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(value => value, StringComparer.OrdinalIgnoreCase).ToArray();
+                        volatileFunctions = FindVolatileFunctions(parsed.Root).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(value => value, StringComparer.OrdinalIgnoreCase).ToArray();
                     }
                     if ((checks & ModelCheckChecks.ExcelErrors) != 0 && !string.IsNullOrEmpty(cell.ErrorText)) findings.Add(new ModelCheckFinding(ModelCheckKind.ExcelError, cell, cell.ErrorText));
                     if ((checks & ModelCheckChecks.BrokenReferences) != 0 && isReferenceError) findings.Add(new ModelCheckFinding(ModelCheckKind.BrokenReference, cell, "#REF!"));
@@ -101,7 +101,7 @@ namespace FormulaTracer.Core
                         var hardcodedConstants = FindHardcodedConstants(parsed.Root, useFormulaExclusions).Distinct().ToArray();
                         if (hardcodedConstants.Length != 0) findings.Add(new ModelCheckFinding(ModelCheckKind.HardcodedConstantInFormula, cell, string.Join(", ", hardcodedConstants)));
                     }
-                    if (volatileFunctions.Length != 0) findings.Add(new ModelCheckFinding(ModelCheckKind.VolatileFunction, cell, string.Join(", ", volatileFunctions)));
+                    if ((checks & ModelCheckChecks.VolatileFunctions) != 0 && volatileFunctions.Length != 0) findings.Add(new ModelCheckFinding(ModelCheckKind.VolatileFunction, cell, string.Join(", ", volatileFunctions)));
                     if ((checks & ModelCheckChecks.InconsistentFormulas) != 0 && IsIsolatedFormula(by, cell)) findings.Add(new ModelCheckFinding(ModelCheckKind.InconsistentFormula, cell, string.Empty));
                 }
                 else

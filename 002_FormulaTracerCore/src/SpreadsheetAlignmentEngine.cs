@@ -323,14 +323,14 @@ namespace FormulaTracer.Core
             SpreadsheetAlignmentAxis axis,
             Func<bool> stopRequested)
         {
-            // For the columns axis the lines are rows: one signature per row, read across its
-            // columns. The naming is reversed relative to the lines being read.
-            var lineCount = axis == SpreadsheetAlignmentAxis.Columns
+            // For the rows axis the lines are rows: one signature per row, read across its
+            // columns.
+            var lineCount = axis == SpreadsheetAlignmentAxis.Rows
                 ? cells.GetLength(0)
                 : cells.GetLength(1);
             var breadth = Math.Min(
                 SignatureBreadth,
-                axis == SpreadsheetAlignmentAxis.Columns
+                axis == SpreadsheetAlignmentAxis.Rows
                     ? cells.GetLength(1)
                     : cells.GetLength(0));
             var result = new LineSignature[lineCount];
@@ -343,7 +343,7 @@ namespace FormulaTracer.Core
                 var items = new List<string>(SignatureDepth);
                 for (var position = 0; position < breadth && items.Count < SignatureDepth; position++)
                 {
-                    var item = SignatureContent(axis == SpreadsheetAlignmentAxis.Columns
+                    var item = SignatureContent(axis == SpreadsheetAlignmentAxis.Rows
                         ? cells[line, position]
                         : cells[position, line]);
                     if (item.Length > 0) items.Add(item);

@@ -89,7 +89,7 @@ namespace FormulaTracer.Tests
             return System.Diagnostics.Process.GetProcessesByName("EXCEL").Where(process =>
             {
                 try { return new FileInfo("/proc/" + process.Id + "/exe").LinkTarget?.StartsWith(Home, StringComparison.Ordinal) == true; }
-                catch (IOException) { return false; }
+                catch (Exception error) when (error is IOException || error is UnauthorizedAccessException) { return false; }
             }).ToArray();
         }
 

@@ -45,11 +45,15 @@ namespace FormulaTracer.Tests
         }
 
         [Fact]
-        public void ParseKeepsPowerRightAssociativeAndWholeLinesAsReferences()
+        public void ParseGroupsPowerLeftToRightAndKeepsErrorsAndWholeLinesWhole()
         {
             FormulaNode power = Top("=2^3^2");
-            Assert.Equal(FormulaNodeKind.Number, power.Children[0].Kind);
-            Assert.Equal("3^2", power.Children[1].Text);
+            Assert.Equal("2^3", power.Children[0].Text);
+            Assert.Equal(FormulaNodeKind.Number, power.Children[1].Kind);
+
+            FormulaNode errors = Top("=IF(A1,#N/A,#DIV/0!)");
+            Assert.Equal(new[] { (FormulaNodeKind.Error, "#N/A"), (FormulaNodeKind.Error, "#DIV/0!") },
+                errors.Children.Skip(1).Select(child => (child.Kind, child.Text)));
 
             FormulaNode sum = Top("=SUM(A:C,1:3)");
             Assert.All(sum.Children, child => Assert.Equal(FormulaNodeKind.Reference, child.Kind));
@@ -195,6 +199,8 @@ namespace FormulaTracer.Tests
             Assert.False(expander.TryDescribe(Top("=ADD(1)"), out _));
             Assert.True(expander.TryExpandExpression(Top("=ADD(2,1)*2"), out string expanded));
             Assert.Equal("((2)-(1))*2", expanded);
+            Assert.True(expander.TryExpandExpression(Top("=LET(y,1,f,LAMBDA(x,x+y),LET(y,2,f(3)))"), out string bound));
+            Assert.Equal("((((3)+(1))))", bound);
         }
 
         [Fact]

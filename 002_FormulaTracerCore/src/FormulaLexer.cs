@@ -131,12 +131,13 @@ namespace FormulaTracer.Core
 
         /// <summary>
         /// An error literal such as #REF! runs until the next delimiter, so "!" and letters stay
-        /// inside it.
+        /// inside it. The '/' of #N/A and #DIV/0! stays inside it too.
         /// </summary>
         private FormulaToken ReadError()
         {
             var start = _position++;
-            while (_position < _formula.Length && !IsDelimiter(_formula[_position]))
+            while (_position < _formula.Length && (!IsDelimiter(_formula[_position]) || (_formula[_position] == '/' &&
+                (string.Equals(Slice(start), "#N", StringComparison.OrdinalIgnoreCase) || string.Equals(Slice(start), "#DIV", StringComparison.OrdinalIgnoreCase)))))
             {
                 _position++;
             }
@@ -212,7 +213,7 @@ namespace FormulaTracer.Core
                 {
                     bracketDepth--;
                 }
-                else if (bracketDepth == 0 && IsDelimiter(value))
+                else if (bracketDepth == 0 && IsDelimiter(value) && !IsExponentSign(start, value))
                 {
                     break;
                 }
@@ -263,6 +264,16 @@ namespace FormulaTracer.Core
                 default:
                     return false;
             }
+        }
+
+        /// <summary>
+        /// A sign right after the "E" of a number such as 1E-5 belongs to its exponent.
+        /// </summary>
+        private bool IsExponentSign(int start, char value)
+        {
+            var text = Slice(start);
+            return (value == '+' || value == '-') && text.Length > 1 &&
+                char.ToUpperInvariant(text[text.Length - 1]) == 'E' && IsInvariantNumber(text.Substring(0, text.Length - 1));
         }
 
         private static bool IsInvariantNumber(string text)

@@ -52,9 +52,9 @@ namespace FormulaTracer.Core
                 int precedence = GetPrecedence(Current.Text);
                 if (precedence < minimumPrecedence) break;
                 FormulaToken operation = Take();
-                // '^' parses its right side at the same precedence, which makes it
-                // right-associative; all other operators are left-associative.
-                int nextPrecedence = operation.Text == "^" ? precedence : precedence + 1;
+                // Every operator, '^' included, is left-associative, as the spreadsheet evaluates
+                // "2^3^2" as (2^3)^2.
+                int nextPrecedence = precedence + 1;
                 FormulaNode right = ParseExpression(nextPrecedence);
                 if (right == null)
                 {
@@ -178,6 +178,10 @@ namespace FormulaTracer.Core
                     FormulaToken empty = Take();
                     arguments.Add(new FormulaNode(FormulaNodeKind.MissingArgument, string.Empty,
                         empty.Start, 0, "(missing)"));
+                    // As below, a separator right before ')' also adds a final empty argument.
+                    if (Current.Kind == FormulaTokenKind.RightParenthesis)
+                        arguments.Add(new FormulaNode(FormulaNodeKind.MissingArgument, string.Empty,
+                            empty.End, 0, "(missing)"));
                     continue;
                 }
                 FormulaNode argument = ParseExpression(0);

@@ -167,6 +167,7 @@ namespace FormulaTracer.Core
                         node.Children.Skip(1).ToArray(),
                         "LAMBDA",
                         scope,
+                        scope,
                         activeNames,
                         depth,
                         false,
@@ -210,6 +211,7 @@ namespace FormulaTracer.Core
                     node.Children,
                     normalizedName,
                     scope,
+                    bound ? localBinding.Scope : scope,
                     activeNames,
                     depth,
                     !bound,
@@ -246,7 +248,7 @@ namespace FormulaTracer.Core
                 // earlier ones but not the reverse.
                 string expanded = Expand(value, scope, activeNames, depth + 1);
                 bindings.Add(new FormulaScopeBinding(name, value, expanded));
-                scope[name] = new ScopeValue(value.Text, expanded);
+                scope[name] = new ScopeValue(value.Text, expanded, CopyScope(scope));
             }
             FormulaNode body = node.Children[node.Children.Count - 1];
             string expandedBody = Expand(body, scope, activeNames, depth + 1);
@@ -293,6 +295,7 @@ namespace FormulaTracer.Core
             IReadOnlyList<FormulaNode> arguments,
             string name,
             Dictionary<string, ScopeValue> callerScope,
+            Dictionary<string, ScopeValue> definitionScope,
             HashSet<string> activeNames,
             int depth,
             bool named,
@@ -303,9 +306,9 @@ namespace FormulaTracer.Core
             // The argument count must match the parameter count exactly; optional parameters are
             // not supported.
             if (parameterCount < 0 || arguments.Count != parameterCount) return false;
-            // A stored LAMBDA sees only its own parameters, while an inline LAMBDA also sees the
-            // caller's local names.
-            Dictionary<string, ScopeValue> scope = named ? EmptyScope() : CopyScope(callerScope);
+            // A stored LAMBDA sees only its own parameters, while an inline or LET-bound LAMBDA
+            // also sees the local names where it was defined.
+            Dictionary<string, ScopeValue> scope = named ? EmptyScope() : CopyScope(definitionScope);
             List<FormulaScopeBinding> bindings = new List<FormulaScopeBinding>(parameterCount);
             for (int i = 0; i < parameterCount; i++)
             {
@@ -317,7 +320,7 @@ namespace FormulaTracer.Core
                 // parameter scope.
                 string expanded = Expand(arguments[i], callerScope, activeNames, depth + 1);
                 bindings.Add(new FormulaScopeBinding(normalized, arguments[i], expanded));
-                scope[normalized] = new ScopeValue(arguments[i].Text, expanded);
+                scope[normalized] = new ScopeValue(arguments[i].Text, expanded, CopyScope(callerScope));
             }
             FormulaNode body = lambda.Children[parameterCount];
             string expandedBody = Expand(body, scope, activeNames, depth + 1);
@@ -445,18 +448,21 @@ namespace FormulaTracer.Core
         }
 
         /// <summary>
-        /// Holds a local name's original text and its fully expanded text.
+        /// Holds a local name's original text, its fully expanded text and the scope it was written in.
         /// </summary>
         internal sealed class ScopeValue
         {
-            internal ScopeValue(string expression, string expanded)
+            internal ScopeValue(string expression, string expanded, Dictionary<string, ScopeValue> scope)
             {
                 Expression = expression;
                 Expanded = expanded;
+                Scope = scope;
             }
 
             internal string Expression { get; }
             internal string Expanded { get; }
+            /// <summary>The local names visible where the value was written.</summary>
+            internal Dictionary<string, ScopeValue> Scope { get; }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using FormulaTracer.Core;
 using Xunit;
@@ -21,6 +22,21 @@ namespace FormulaTracer.Tests
         public void CompareValuesAcrossKinds(object left, object right, string operation, bool expected)
         {
             Assert.Equal(expected, FormulaValueComparer.Compare(left, right, operation));
+        }
+
+        [Fact]
+        public void CompareReadsDecimalTextWhereTheDotGroupsThousands()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(FormulaValueComparer.Compare("1.5", 2.0, "<"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         // L11

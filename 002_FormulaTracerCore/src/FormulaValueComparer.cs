@@ -54,7 +54,8 @@ namespace FormulaTracer.Core
 
         /// <summary>
         /// Strings are parsed too, so "10" compares numerically with 10. The current culture is
-        /// tried first, then the invariant culture.
+        /// tried first, without group separators so a decimal "1.5" is not read as 15 where the
+        /// dot groups thousands, then the invariant culture.
         /// </summary>
         private static bool TryNumber(object value, out double number)
         {
@@ -66,7 +67,7 @@ namespace FormulaTracer.Core
 
             return double.TryParse(
                        Convert.ToString(value, CultureInfo.CurrentCulture),
-                       NumberStyles.Any,
+                       NumberStyles.Any & ~NumberStyles.AllowThousands,
                        CultureInfo.CurrentCulture,
                        out number) ||
                    double.TryParse(

@@ -177,6 +177,8 @@ namespace FormulaTracer.Tests
                 "HardcodeInterruption 15,2 42",
                 "BlankInterruption 17,2 "
             }, Findings(ModelCheckChecks.All));
+            var tableThenSheet = new ModelCheckCell(1, 1, ModelCheckContentKind.Formula, "=SUM(Table1[Col])+Sheet2!A1");
+            Assert.Empty(new ModelCheckEngine().Analyze(new[] { tableThenSheet }, 1, 1, ModelCheckChecks.ExternalWorkbookReferences));
         }
 
         [Fact]

@@ -299,16 +299,19 @@ namespace FormulaTracer.Core
         }
         /// <summary>
         /// A workbook reference needs a [ … ] pair followed by ! outside quotes, as in
-        /// [Book.xlsx]Sheet1!A1. Brackets without a sheet marker do not count.
+        /// [Book.xlsx]Sheet1!A1. Brackets without a sheet marker do not count, and a delimiter
+        /// outside a quoted sheet name ends the pair, so Table1[Col]+Sheet2!A1 does not count.
         /// </summary>
         private static bool HasExternalWorkbookReference(string formula)
         {
-            var inText = false; var bracket = -1; var closeBracket = -1;
+            var inText = false; var inName = false; var bracket = -1; var closeBracket = -1;
             for (var index = 0; index < (formula ?? string.Empty).Length; index++)
             {
                 var character = formula[index];
                 if (character == '"') { if (inText && index + 1 < formula.Length && formula[index + 1] == '"') index++; else inText = !inText; continue; }
                 if (inText) continue;
+                if (character == '\'') inName = !inName;
+                if (!inName && closeBracket > bracket && " (),;+-*/^&=<>:".IndexOf(character) >= 0) bracket = closeBracket = -1;
                 if (character == '[') bracket = index; else if (character == ']' && bracket >= 0) closeBracket = index; else if (character == '!' && bracket >= 0 && closeBracket > bracket) return true;
             }
             return false;

@@ -224,7 +224,7 @@ namespace FormulaTracer.Core
             {
                 // Final report uses done equal to total, so receivers always see 100% even when
                 // there are no cells.
-                progress(formulaCellsArray.Length, Math.Max(1, formulaCellsArray.Length));
+                progress(Math.Max(1, formulaCellsArray.Length), Math.Max(1, formulaCellsArray.Length));
             }
 
             return new FormulaFlowAnalysisResult(AggregateRelations(result.Values), dynamicReferenceFormulaCount);

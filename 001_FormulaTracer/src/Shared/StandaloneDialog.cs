@@ -26,10 +26,13 @@ namespace FormulaTracer.Shared
             Application.EnableVisualStyles();
             string safeMessage = message ?? string.Empty;
             bool russian = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ru";
+            // The form does not dispose fonts assigned to it, so they are released after it.
+            using (Font font = new Font("Segoe UI", 9F))
+            using (Font iconFont = new Font("Segoe UI Semibold", 17F))
             using (Form dialog = new Form())
             {
                 dialog.Text = title ?? "Trace Logic";
-                dialog.Font = new Font("Segoe UI", 9F);
+                dialog.Font = font;
                 dialog.BackColor = Color.White;
                 dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
                 dialog.MaximizeBox = false;
@@ -42,7 +45,7 @@ namespace FormulaTracer.Shared
                 // 92 px covers the top margin and the button row. For example, 60 px of text gives
                 // a height of max(142, 152) = 152.
                 dialog.ClientSize = new Size(470, Math.Max(142, textHeight + 92));
-                dialog.Controls.Add(new Label { Text = question ? "?" : warning ? "!" : "i", BackColor = Color.FromArgb(230, 241, 250), ForeColor = Color.FromArgb(0, 103, 192), Font = new Font("Segoe UI Semibold", 17F), TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(20, 21, 30, 30) });
+                dialog.Controls.Add(new Label { Text = question ? "?" : warning ? "!" : "i", BackColor = Color.FromArgb(230, 241, 250), ForeColor = Color.FromArgb(0, 103, 192), Font = iconFont, TextAlign = ContentAlignment.MiddleCenter, Bounds = new Rectangle(20, 21, 30, 30) });
                 dialog.Controls.Add(new Label { Text = safeMessage, ForeColor = Color.FromArgb(30, 30, 30), Bounds = new Rectangle(60, 19, 390, textHeight + 8) });
                 int buttonY = dialog.ClientSize.Height - 36;
                 // For a question, Yes sits at 274 with No to its right at 366. Otherwise OK takes

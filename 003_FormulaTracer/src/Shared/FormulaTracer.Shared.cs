@@ -27,9 +27,12 @@ namespace FormulaTracer.Shared
             Application.EnableVisualStyles();
             string text=message??string.Empty;
             bool ru=CultureInfo.CurrentUICulture.TwoLetterISOLanguageName=="ru";
+            // The form does not dispose fonts assigned to it, so they are released after it.
+            using(Font font=new Font("Segoe UI",9F))
+            using(Font iconFont=new Font("Segoe UI Semibold",17F,FontStyle.Regular))
             using(Form form=new Form()){
                 form.Text=title??"Trace Logic";
-                form.Font=new Font("Segoe UI",9F);
+                form.Font=font;
                 form.BackColor=Color.White;
                 form.FormBorderStyle=FormBorderStyle.FixedDialog;
                 form.MaximizeBox=false;
@@ -49,7 +52,7 @@ namespace FormulaTracer.Shared
                     Text=question?"?":warning?"!":"i",
                     BackColor=Color.FromArgb(230,241,250),
                     ForeColor=Color.FromArgb(0,103,192),
-                    Font=new Font("Segoe UI Semibold",17F,FontStyle.Regular),
+                    Font=iconFont,
                     TextAlign=ContentAlignment.MiddleCenter,
                     Bounds=new Rectangle(20,21,30,30)};
                 form.Controls.Add(icon);

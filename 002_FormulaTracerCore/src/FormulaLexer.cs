@@ -239,7 +239,7 @@ namespace FormulaTracer.Core
         /// <summary>
         /// '$' and '!' are not delimiters, so an address like Sheet1!$A$1 lexes as one word.
         /// </summary>
-        private static bool IsDelimiter(char value)
+        internal static bool IsDelimiter(char value)
         {
             return char.IsWhiteSpace(value) ||
                 value == '(' || value == ')' || value == ',' || value == ';' || value == '%' ||
@@ -271,9 +271,10 @@ namespace FormulaTracer.Core
         /// </summary>
         private bool IsExponentSign(int start, char value)
         {
+            if (value != '+' && value != '-') return false;
             var text = Slice(start);
-            return (value == '+' || value == '-') && text.Length > 1 &&
-                char.ToUpperInvariant(text[text.Length - 1]) == 'E' && IsInvariantNumber(text.Substring(0, text.Length - 1));
+            return text.Length > 1 && char.ToUpperInvariant(text[text.Length - 1]) == 'E' &&
+                IsInvariantNumber(text.Substring(0, text.Length - 1));
         }
 
         private static bool IsInvariantNumber(string text)

@@ -310,6 +310,8 @@ namespace FormulaTracer.Core
             // also sees the local names where it was defined.
             Dictionary<string, ScopeValue> scope = named ? EmptyScope() : CopyScope(definitionScope);
             List<FormulaScopeBinding> bindings = new List<FormulaScopeBinding>(parameterCount);
+            // One copy of the caller's names serves as the written-in scope of every argument.
+            Dictionary<string, ScopeValue> argumentScope = CopyScope(callerScope);
             for (int i = 0; i < parameterCount; i++)
             {
                 FormulaNode parameter = lambda.Children[i];
@@ -320,7 +322,7 @@ namespace FormulaTracer.Core
                 // parameter scope.
                 string expanded = Expand(arguments[i], callerScope, activeNames, depth + 1);
                 bindings.Add(new FormulaScopeBinding(normalized, arguments[i], expanded));
-                scope[normalized] = new ScopeValue(arguments[i].Text, expanded, CopyScope(callerScope));
+                scope[normalized] = new ScopeValue(arguments[i].Text, expanded, argumentScope);
             }
             FormulaNode body = lambda.Children[parameterCount];
             string expandedBody = Expand(body, scope, activeNames, depth + 1);

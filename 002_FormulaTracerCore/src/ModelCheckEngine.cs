@@ -311,7 +311,7 @@ namespace FormulaTracer.Core
                 if (character == '"') { if (inText && index + 1 < formula.Length && formula[index + 1] == '"') index++; else inText = !inText; continue; }
                 if (inText) continue;
                 if (character == '\'') inName = !inName;
-                if (!inName && closeBracket > bracket && " (),;+-*/^&=<>:".IndexOf(character) >= 0) bracket = closeBracket = -1;
+                if (!inName && closeBracket > bracket && FormulaLexer.IsDelimiter(character)) bracket = closeBracket = -1;
                 if (character == '[') bracket = index; else if (character == ']' && bracket >= 0) closeBracket = index; else if (character == '!' && bracket >= 0 && closeBracket > bracket) return true;
             }
             return false;

@@ -291,11 +291,11 @@ namespace FormulaTracer.Core
                 sheetText = Unquote(sheetText);
                 // A "[Book]" prefix is only accepted when it names the current workbook. When no
                 // current workbook name is given, any workbook is accepted.
-                int close = sheetText.LastIndexOf('[');
-                int end = close < 0 ? -1 : sheetText.IndexOf(']', close + 1);
-                if (close >= 0 && end > close)
+                int open = sheetText.LastIndexOf('[');
+                int end = open < 0 ? -1 : sheetText.IndexOf(']', open + 1);
+                if (open >= 0 && end > open)
                 {
-                    string externalWorkbook = sheetText.Substring(close + 1, end - close - 1);
+                    string externalWorkbook = sheetText.Substring(open + 1, end - open - 1);
                     if (!string.IsNullOrWhiteSpace(currentWorkbookName) &&
                         !string.Equals(externalWorkbook, currentWorkbookName, StringComparison.OrdinalIgnoreCase))
                     {

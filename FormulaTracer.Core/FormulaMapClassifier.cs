@@ -27,7 +27,7 @@ namespace FormulaTracer.Core
             // fewer entries than the input. A duplicate row and column pair makes ToDictionary
             // throw.
             var source = (cells ?? Enumerable.Empty<FormulaMapCell>()).Where(cell => cell != null).ToArray();
-            var by = source.ToDictionary(cell => Key(cell.Row, cell.Column));
+            var cellsByPosition = source.ToDictionary(cell => Key(cell.Row, cell.Column));
             var result = new List<FormulaMapClassification>(source.Length);
             for (var index = 0; index < source.Length; index++)
             {
@@ -53,8 +53,8 @@ namespace FormulaTracer.Core
                 {
                     // A formula counts as filled when its R1C1 text matches the cell to the left
                     // or above. R1C1 form makes relative copies compare equal.
-                    var matchingLeft = SameFormula(by, cell, 0, -1);
-                    var matchingAbove = SameFormula(by, cell, -1, 0);
+                    var matchingLeft = SameFormula(cellsByPosition, cell, 0, -1);
+                    var matchingAbove = SameFormula(cellsByPosition, cell, -1, 0);
                     // Fill detection runs before the reference checks, so a copied formula that
                     // points to another workbook or sheet is still reported as filled.
                     if (matchingLeft || matchingAbove)

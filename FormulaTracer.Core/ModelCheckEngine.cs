@@ -64,7 +64,7 @@ namespace FormulaTracer.Core
             // findings. Cells just outside the band still shape pattern checks at its edges.
             // Duplicate positions make ToDictionary throw.
             var source = (cells ?? Enumerable.Empty<ModelCheckCell>()).Where(cell => cell != null).ToArray();
-            var by = source.ToDictionary(cell => Key(cell.Row, cell.Column));
+            var cellsByPosition = source.ToDictionary(cell => Key(cell.Row, cell.Column));
             var findings = new List<ModelCheckFinding>();
             foreach (var cell in source)
             {
@@ -102,17 +102,17 @@ namespace FormulaTracer.Core
                         if (hardcodedConstants.Length != 0) findings.Add(new ModelCheckFinding(ModelCheckKind.HardcodedConstantInFormula, cell, string.Join(", ", hardcodedConstants)));
                     }
                     if ((checks & ModelCheckChecks.VolatileFunctions) != 0 && volatileFunctions.Length != 0) findings.Add(new ModelCheckFinding(ModelCheckKind.VolatileFunction, cell, string.Join(", ", volatileFunctions)));
-                    if ((checks & ModelCheckChecks.InconsistentFormulas) != 0 && IsIsolatedFormula(by, cell)) findings.Add(new ModelCheckFinding(ModelCheckKind.InconsistentFormula, cell, string.Empty));
+                    if ((checks & ModelCheckChecks.InconsistentFormulas) != 0 && IsIsolatedFormula(cellsByPosition, cell)) findings.Add(new ModelCheckFinding(ModelCheckKind.InconsistentFormula, cell, string.Empty));
                 }
                 else
                 {
                     bool horizontal, vertical;
                     // Non-formula cells are only reported when formulas on both sides, or their
                     // two-cell variant, agree around them.
-                    if (!IsInterruptedPattern(by, cell, out horizontal, out vertical)) continue;
+                    if (!IsInterruptedPattern(cellsByPosition, cell, out horizontal, out vertical)) continue;
                     // Spacer detection only applies to blank cells. A typed constant that breaks a
                     // pattern is always reported.
-                    if (ignoreLikelySpacerBlanks && cell.ContentKind == ModelCheckContentKind.Empty && IsLikelySpacer(by, source, cell, horizontal, vertical)) continue;
+                    if (ignoreLikelySpacerBlanks && cell.ContentKind == ModelCheckContentKind.Empty && IsLikelySpacer(cellsByPosition, source, cell, horizontal, vertical)) continue;
                     var kind = cell.ContentKind == ModelCheckContentKind.Empty ? ModelCheckKind.BlankInterruption : ModelCheckKind.HardcodeInterruption;
                     if ((kind == ModelCheckKind.BlankInterruption && (checks & ModelCheckChecks.BlankInterruptions) != 0) || (kind == ModelCheckKind.HardcodeInterruption && (checks & ModelCheckChecks.HardcodeInterruptions) != 0)) findings.Add(new ModelCheckFinding(kind, cell, cell.DisplayValue));
                 }

@@ -59,7 +59,7 @@ namespace FormulaTracer.Core
     {
         public CircularDependencyRoute(IEnumerable<CircularDependencyStep> steps, int examinedCells)
         {
-            Steps = (steps ?? System.Linq.Enumerable.Empty<CircularDependencyStep>()).ToArray();
+            Steps = (steps ?? Enumerable.Empty<CircularDependencyStep>()).ToArray();
             ExaminedCells = examinedCells;
         }
 

@@ -54,8 +54,7 @@ namespace FormulaTracer.Core
                 FormulaToken operation = Take();
                 // Every operator, '^' included, is left-associative, as the spreadsheet evaluates
                 // "2^3^2" as (2^3)^2.
-                int nextPrecedence = precedence + 1;
-                FormulaNode right = ParseExpression(nextPrecedence);
+                FormulaNode right = ParseExpression(precedence + 1);
                 if (right == null)
                 {
                     _diagnostics.Add(new ParseDiagnostic("FT-PARSE-002", "Right operand is missing.", operation.End));

@@ -32,10 +32,8 @@ namespace FormulaTracer.Core
                 return Apply(number.CompareTo(rightNumber), operation);
             }
 
-            if (left is bool && right is bool)
+            if (left is bool leftBool && right is bool rightBool)
             {
-                var leftBool = (bool)left;
-                var rightBool = (bool)right;
                 return Apply(leftBool.CompareTo(rightBool), operation);
             }
 

@@ -200,9 +200,8 @@ namespace FormulaTracer.Core
             // Patterns use the invariant culture and type name, so 1 (int) and 1.0 (double) never
             // share a key.
             if (value == null || value is DBNull) return "N:";
-            if (value is DateTime)
+            if (value is DateTime date)
             {
-                var date = (DateTime)value;
                 return "D:" + date.ToOADate().ToString("R", CultureInfo.InvariantCulture);
             }
             return "V:" + value.GetType().FullName + ":" +

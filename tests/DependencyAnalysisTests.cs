@@ -24,7 +24,6 @@ namespace FormulaTracer.Tests
                 " -> " + f.FirstRow + "," + f.FirstColumn + ":" + f.LastRow + "," + f.LastColumn;
         }
 
-        // L3
         [Fact]
         public void FindReturnsTheCircularRoute()
         {
@@ -65,7 +64,6 @@ namespace FormulaTracer.Tests
             Assert.Equal(new[] { b1, a1 }, route.Steps.Select(s => s.Target));
         }
 
-        // L4
         [Fact]
         public void AnalyzeFindsMergedInflowAndOutflow()
         {
@@ -102,7 +100,6 @@ namespace FormulaTracer.Tests
             Assert.Equal("scopeAreas", Assert.Throws<ArgumentException>(() => analyzer.Analyze(null, area, new DependencyArea[0], null, Order)).ParamName);
         }
 
-        // L8
         [Fact]
         public void ClassifyAssignsEveryMapCategory()
         {
@@ -135,7 +132,6 @@ namespace FormulaTracer.Tests
             Assert.Throws<OperationCanceledException>(() => new FormulaMapClassifier().Classify(cells, null, () => true));
         }
 
-        // L9
         private static readonly ModelCheckCell[] ModelCells =
         {
             new ModelCheckCell(1, 1, ModelCheckContentKind.Formula, "=A9/0", "=R9C1/0", errorText: "#DIV/0!"),

@@ -14,7 +14,6 @@ namespace FormulaTracer.Tests
             return new FormulaParser().Parse(formula).Root.Children[0];
         }
 
-        // L1
         [Fact]
         public void ParseBuildsTreeWithSpans()
         {
@@ -63,7 +62,6 @@ namespace FormulaTracer.Tests
             Assert.Equal("LAMBDA", call.Children[0].Label);
         }
 
-        // L2
         [Fact]
         public void ResolveReferencesGivesRangesAndSpans()
         {
@@ -128,7 +126,6 @@ namespace FormulaTracer.Tests
             Assert.False(scanner.TargetIntersects(sources, "Sheet1", "not an address"));
         }
 
-        // L5
         [Fact]
         public void RewriterMovesReferencesInsideTheBlock()
         {
@@ -149,7 +146,6 @@ namespace FormulaTracer.Tests
                 formula, "Book.xlsx", "Sheet1", 1, 1, 3, 3, rowOffset, columnOffset));
         }
 
-        // L6
         [Fact]
         public void DisplayMapTranslatesIntoCommaDecimalSpelling()
         {
@@ -174,7 +170,6 @@ namespace FormulaTracer.Tests
             Assert.False(map.TryMapSpan(5, 2, out _, out _));
         }
 
-        // L7
         [Fact]
         public void ScopeExpanderDescribesLet()
         {
@@ -218,7 +213,6 @@ namespace FormulaTracer.Tests
             Assert.Equal(wide.Substring(1), fallback);
         }
 
-        // L16
         [Fact]
         public void FlattensAssociativeChains()
         {

@@ -11,7 +11,6 @@ namespace FormulaTracer.Tests
         private static SpreadsheetCell F(string formula) { return new SpreadsheetCell(formula, null, 0.0); }
         private static SpreadsheetCell V(object value) { return new SpreadsheetCell(null, null, value); }
 
-        // L10
         [Theory]
         [InlineData(null, 0.0, "=", true)]
         [InlineData(null, "", "=", true)]
@@ -39,7 +38,6 @@ namespace FormulaTracer.Tests
             }
         }
 
-        // L11
         [Fact]
         public void MasksNormalizeConvertAndCombine()
         {
@@ -74,7 +72,6 @@ namespace FormulaTracer.Tests
             Assert.Null(combined);
         }
 
-        // L12
         [Fact]
         public void DetectFindsStrideAfterSpacers()
         {
@@ -101,7 +98,6 @@ namespace FormulaTracer.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => SmartBlockBoundaryDetector.Detect(new bool[0][], -1));
         }
 
-        // L13
         private static readonly SpreadsheetCell[,] Before =
         {
             { V("Name"), V(1.0), F("=RC[-1]*2") },
@@ -137,7 +133,6 @@ namespace FormulaTracer.Tests
             Assert.Throws<ArgumentException>(() => SpreadsheetComparisonEngine.Compare(Before, new SpreadsheetCell[3, 2], SpreadsheetCompareMode.Values, false, 0));
         }
 
-        // L14
         [Fact]
         public void AlignmentFindsInsertedRowAndColumn()
         {
@@ -167,7 +162,6 @@ namespace FormulaTracer.Tests
             Assert.Empty(SpreadsheetAlignmentEngine.Analyze(right, right));
         }
 
-        // L15
         [Fact]
         public void HighlighterMarksChangedTokens()
         {

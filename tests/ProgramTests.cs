@@ -39,7 +39,6 @@ namespace FormulaTracer.Tests
             return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
         }
 
-        // U1
         [Fact]
         public void UpdaterStartsVerifiedInstaller()
         {
@@ -83,7 +82,6 @@ namespace FormulaTracer.Tests
             }
         }
 
-        // U2
         [Fact]
         public void UpdaterLaunchesExcelFromAppPaths()
         {
@@ -106,7 +104,6 @@ namespace FormulaTracer.Tests
             }
         }
 
-        // R1
         [Fact]
         public void RegisterInstallerCachesAndPrunes()
         {
@@ -146,7 +143,6 @@ namespace FormulaTracer.Tests
             }
         }
 
-        // R2
         [Fact]
         public void SelfTestPassesAndUnknownCommandFails()
         {
@@ -157,7 +153,6 @@ namespace FormulaTracer.Tests
             }
         }
 
-        // R3
         [Fact]
         public void RecoveryWindowRestoresAfterExcelIsClosed()
         {
